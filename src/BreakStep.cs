@@ -569,9 +569,9 @@ namespace BreakStep
         /// </summary>
         static bool isn(Var v)
         {
-            while (v != null && v.ty == 'r')
+            while ((object)v != null && v.ty == 'r')
                 v = v.rf;
-            if (v == null)
+            if ((object)v == null)
                 return true;
             if (v.sy != null) return false;
             return v.ty == '0';
