@@ -512,6 +512,10 @@ namespace BreakStep
                                     // The operands are converted through int, then the result is
                                     // reinterpreted as uint, so -1 | 0 yields 4294967295.
                                     r = (double)(((uint)(((int)A_var.num) | ((int)B_var.num))) & 0x000FFFFFFFFFFFFF); break;
+                                case "&=":
+                                    A_var.assign((double)((((uint)A_var.num) & ((uint)B_var.num)) & 0x000FFFFFFFFFFFFF)); r = (Ref)A_var; break;
+                                case "|=":
+                                    A_var.assign((double)(((uint)(((int)A_var.num) | ((int)B_var.num))) & 0x000FFFFFFFFFFFFF)); r = (Ref)A_var; break;
                                 case "^": r = Math.Pow(A_var.num, B_var.num); break;
                                 case "^=": A_var.assign((Var)Math.Pow(A_var.num, B_var.num)); r = (Ref)A_var; break;
                                 case "+^":
@@ -625,6 +629,12 @@ namespace BreakStep
                             return; // exit loop immediately.
                         }
                         break;
+                    case 'X': // exit, with the value as the thread's return value
+                        if (ph == 0) { begv(); pusht(ct); break; }
+                        r = popv();
+                        endv();
+                        HardExit(r);
+                        return;
                     case 'u': // Is a function-type
                         r = (Ref)mkv('u', ct.con);
                         r.v.t = ct;
@@ -639,8 +649,9 @@ namespace BreakStep
                         break;
                     case 'n': // is a number type
                         r = mkv(); //make temp variable
-                        // The number is parsed with the current culture's format rules.
-                        r = (Ref)(double.Parse(ct.con));
+                        // The number is read as Var.num reads text: 0x hex, #RRGGBB colour, or
+                        // decimal with the current culture's format rules.
+                        r = (Ref)(((Var)ct.con).num);
                         pushv(r);
                         adv = true;
                         break;
@@ -711,7 +722,7 @@ namespace BreakStep
                                                     thisIsProto = true;
                                                 }
                                             }
-                                            else {
+                                            if (thisIsProto) {
                                                 vA = mkv();
                                             }
                                             vA.v.name = tp.con;
@@ -726,7 +737,8 @@ namespace BreakStep
                                             vA = popv();
                                             if (vA.v != null && vA.v.t == t)
                                             {
-                                                thisIsProto = false;
+                                                thisIsProto = true;
+                                                vA = mkv();
                                             }
                                         }
                                         vA.v.name = ct.sub[0].con;
@@ -753,6 +765,7 @@ namespace BreakStep
                                 if (!fv.isSystemVar)
                                 {
                                     pusht(fv.t); // push the sa prototype
+                                    ts.Last().vsc--; // the prototype belongs to the call frame
                                     if ((fv.sc != null) && !fv.isSystemVar)
                                     {
                                         // The function's captured scope is appended to the scope
@@ -1024,7 +1037,7 @@ namespace BreakStep
                         {
                             r = popv();
                             endv();
-                            if (r == null)
+                            if (ct.sub.Count == 0)
                             {
                                 // no id specified, look for current
                                 r = fv("_watch_id");
@@ -1122,6 +1135,7 @@ namespace BreakStep
                     case 'h':
                     case 't':
                     case 'y':
+                        adv = true;
                         break;
 
                     default:

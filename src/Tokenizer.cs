@@ -342,7 +342,7 @@ namespace BreakStep {
         }
         /// //////////////////////////////////// math
         else
-          if ("+-*/=!~&|^<>:@$".Contains(this.c)) {
+          if ("+-*/%=!~&|^<>:@$".Contains(this.c)) {
           // +-=><!&!~ mostly left on own
           if (this.c == '-' || this.c == '+') {   // is it "e-" or "e+" from a number? 
             // A + or - right after e or E in a number stays in the number, as in 1e-5.
@@ -723,10 +723,11 @@ namespace BreakStep {
     // 
     private bool touch(Token t) {
       // mark if not - returning if you should make change
-      // the touched value is the phase. ie the last phase this token has been through
+      // the touched value is the phase this token was split in; it is split only once, so an
+      // operator listed in two phases (& | ^) is not split again with nothing on its left
       // this method tells you if this token has been mentioned yet.. so you can do 1 time creation
       // here
-      if (t.touched < this.poi) {
+      if (t.touched == 0) {
         t.touched = this.poi;
         return true;     // it  was touched
       }
@@ -860,15 +861,15 @@ namespace BreakStep {
                   ph = this.mknt('c', t0);
                   this.mv(t, i, ph);
                   dtk.sub.Add(ph);
-                } else if (t2x.con == "until") {
+                } else if (t0.con == "until") {
                   this.rm(t, i);
                   t0 = t.sub[i];  // expect ("
                   if (t0.ty != '(') this.ex("'until' must be followed by a () condition", t0);
                   ph = this.mknt('c', t0);
                   var bang = this.mknt('-', t0);
                   bang.con = "!";
-                  this.mv(t, i, bang);
                   ph.sub.Add(bang);
+                  this.mv(t, i, ph);   // ! (cond), side by side for the NOT phase
                   dtk.sub.Add(ph);
                 } else {
                   this.ex("'do' block must be followed by a 'while' or 'until' condition", t0);
@@ -1035,12 +1036,12 @@ namespace BreakStep {
             t1.ty = '-';   // math it is
             t1.sub.Add(l);   // put it all back
             t1.sub.Add(r);
-            // The list is cut back to one node for the operator, so the loop restarts on the new
-            // tree with i = -1.
+            // The list is cut back to one node for the operator at sta; after a unary split the walk
+            // goes on left of it, so an operator there is still split.
             t.sub.RemoveRange(sta, t.sub.Count - sta);
             t.sub.Add(t1);     // stuffit in
             t2.ph = 2;
-            t2.i = -1;      // reset to the last position... we are working on a tree from now on.
+            t2.i = sta;      // we are working on a tree from now on.
             var ts = new StEl(t1);
             ts.i = t1.sub.Count - 1;    // there might be special words??  if yes use ops.Length -1, also ...
             this.stk.Push(ts);       // added tokens should be...????

@@ -17,4 +17,110 @@ public class ScriptTests {
     Assert.Equal(Thread.State.ERR, th.tst);
     Assert.Matches(@"^Missing right operand at line \d+ ch \d+$", th.err.Message);
   }
+
+  static void Prints(string src, params string[] want) {
+    Assert.Equal(want, TestHost.Out(src));
+  }
+
+  [Fact]
+  public void FunctionValuesAndArguments() {
+    Prints("function g() { return 2; } var n = 3; print(n * g());" +
+      "function fact(n) { if (n <= 1) { return 1; } return n * fact(n - 1); } print(fact(5));" +
+      "function id(x) { return x; } print(id(3), \"y\");" +
+      "function h(a, b) { return b; } print(h(1), \"y\");" +
+      "function k(a) { return a; } print(k(1, 2), \"y\"); print(k(), \"y\");",
+      "6", "120", "3 y", "null y", "1 y", "null y");
+  }
+
+  [Fact]
+  public void AnonymousFunctionAsArgument() {
+    Prints("function ap(f, v) { return f(v); } print(ap(function(q) { return q * 10; }, 4));", "40");
+  }
+
+  [Fact]
+  public void BitAndOrWithPrecedence() {
+    Prints("print(6 & 3, 6 | 1, 1 + 2 * 3, 7 - 2 - 1, 2 ^ 3); var a = 6; a &= 3; print(a); a |= 4; print(a);",
+      "2 7 7 4 8", "2", "6");
+  }
+
+  [Fact]
+  public void UnaryAfterOperator() {
+    Prints("var y = 2; print(3 - -2, 3 + -y, 2 * -3); var b = -y; print(b);", "5 1 -6", "-2");
+  }
+
+  [Fact]
+  public void DoUntilAndDoWhile() {
+    Prints("var i = 0; do { print(i); i += 1; } until (i >= 3); do print(i); until (i >= 0);" +
+      "do { i -= 1; } while (i > 1); print(i);",
+      "0", "1", "2", "3", "1");
+  }
+
+  [Fact]
+  public void ExitAndTopLevelReturnGiveReturnValue() {
+    foreach(var (src, want) in new[] { ("print(\"a\"); exit 5; print(\"b\");", 5), ("print(\"a\"); return 7; print(\"b\");", 7) }) {
+      TestHost h= new TestHost();
+      Thread th= h.Load(src);
+      h.Run();
+      Assert.Equal(new[] { "a" }, h.lines);
+      Assert.Equal(Thread.State.TERM, th.tst);
+      Assert.Equal(want, th.ReturnValue.num);
+    }
+  }
+
+  [Fact]
+  public void LabelIsPassedOver() {
+    Prints("lbl: print(\"lab\");", "lab");
+  }
+
+  [Fact]
+  public void HexAndColourNumbers() {
+    Prints("print(0x10 + 1, #112233 + 0);", "17 3351057");
+  }
+
+  [Fact]
+  public void Expressions() {
+    Prints("print(10 / 4, 7 % 3, \"a\" + 1, 2 < 3, \"b\" > \"a\", 1 == 1, 1 != 1, 0 || 5, 1 && 0, !0, 1 xor 1);" +
+      "print(1 << 3, 16 >> 2, 6 +^ 3, ~0); var c = 5; c += 2; c -= 1; c *= 3; c /= 2; c %= 4; print(c);" +
+      "var s = \"ab\"; s += \"cd\"; print(s);",
+      "2.5 1 a1 1 1 1 0 5 0 1 0", "8 4 5 4294967295", "1", "abcd");
+  }
+
+  [Fact]
+  public void ArraysMapsDotAndReferences() {
+    Prints("var a = []; a[0] = 5; a[2] = \"x\"; var m = []; m[\"k\"] = 3; m.j = 4; print(a[0], a[2], a[1], m.k + m[\"j\"]);" +
+      "var b = a; b[0] = 9; print(a[0]); var x = 1; var rx = @x; rx = 7; print(x);" +
+      "var y = 2; var z = 3; var r @= y; r = 8; r @= z; r = 9; print(y, z);",
+      "5 x null 7", "5", "7", "8 9");
+  }
+
+  [Fact]
+  public void IfElseWhileFor() {
+    Prints("var n = 2; if (n == 1) { print(\"one\"); } else if (n == 2) { print(\"two\"); } else { print(\"other\"); }" +
+      "if (n == 5) print(\"five\"); else print(\"not five\");" +
+      "for (var i = 0; i < 3; i += 1) { print(\"for\", i); } var w = 0; while (w < 2) { w += 1; } print(w);",
+      "two", "not five", "for 0", "for 1", "for 2", "2");
+  }
+
+  [Fact]
+  public void HostFunctionsPropertiesMethodsAndResolve() {
+    TestHost h= new TestHost();
+    double level= 1;
+    h.init= (th, sc) => {
+      sc["twice"]= SysVar.mkfn(th, "twice", null, (cx, a) => a[0].num * 2);
+      Var o= SysVar.New(null, th);
+      o.sy.AddProp("level", cx => level, (cx, v) => level= v.num);
+      o.sy.AddMethod("add", (cx, a) => a[0].num - a[1].num);
+      sc["obj"]= o;
+    };
+    h.Load("print(twice(4), obj.level, obj.add(5, 2), $\"HOME\"); obj.level = 9;");
+    h.Run();
+    Assert.Equal(new[] { "8 1 3 env:HOME" }, h.lines);
+    Assert.Equal(9, level);
+  }
+
+  [Fact]
+  public void WatchFiresUntilUnwatch() {
+    Prints("var x = 1; watch (x) { print(\"changed\", x); unwatch; } x = 2; x = 3; print(\"end\");", "changed 2", "end");
+    Prints("var x = 1; var id = watch (x) { print(\"w\", x); }; x = 2; unwatch id; x = 3; print(\"end\");", "w 2", "end");
+  }
 }
