@@ -349,7 +349,8 @@ namespace BreakStep
                                 break;
                             case Tokenizer.State.READY:
                                 tst = State.RUN;
-                                StartRun();
+                                // A sub-module goes on in the importing script's frames.
+                                if (tzs.Count <= 1) { StartRun(); }
                                 break;
                             default:
                                 tst = State.ERR;
@@ -1115,12 +1116,17 @@ namespace BreakStep
                                     // the thread goes back to LOAD while it is tokenized. tz now
                                     // refers to the new tokenizer.
                                     tzs.Push(new Tokenizer());
-                                    scts.extra = tz.top;
                                     tz.LoadStart(mod_src, r.v.str);
+                                    scts.extra = tz.top;
                                     sourceName = r.v.str;
                                     Status = State.LOAD;
                                 }
                             }
+                        }
+                        if (ph == 2 && scts.extra != null)
+                        {
+                        // Run the loaded module's top in this thread
+                            pusht((Token)scts.extra);
                         }
                         if (ph == 3)
                         {
@@ -1162,6 +1168,7 @@ namespace BreakStep
                 // phase it was left in.
                 if (ts.Count > 1)
                 {
+                    if (t == tz.top) { SoftEnd(); return; } // a finished sub-module
                     popt(); // clean up empty paren ( ) and anything else sub-less
                 }
                 // The end is only reached when the last frame has also run past its final
@@ -1197,7 +1204,7 @@ namespace BreakStep
         }
         public void SoftEnd()
         {
-            if (watches.Count > 0)
+            if (watches.Count > 0 && tzs.Count <= 1)
             {
                 Status = State.WAIT;
                 return;
@@ -1209,6 +1216,13 @@ namespace BreakStep
             {
                 popt();
             }
+            // Only the outermost source ends the thread. A finished sub-module leaves the state
+            // unchanged.
+            if (tzs.Count <= 1)
+            {
+                Status = State.TERM;
+                return;
+            }
             // Leaving a sub-module returns to the parent tokenizer. The bottom tokenizer is never
             // popped, so tz stays non-null.
             if (tzs.Count>1)
@@ -1218,13 +1232,6 @@ namespace BreakStep
             if (tzs.Count>0)
             {
                 sourceName = tz.sourceName;
-            }
-            // Only the outermost source ends the thread. A finished sub-module leaves the state
-            // unchanged.
-            if (tzs.Count <= 1)
-            {
-                Status = State.TERM;
-                return;
             }
         }
         /// <summary>

@@ -123,4 +123,26 @@ public class ScriptTests {
     Prints("var x = 1; watch (x) { print(\"changed\", x); unwatch; } x = 2; x = 3; print(\"end\");", "changed 2", "end");
     Prints("var x = 1; var id = watch (x) { print(\"w\", x); }; x = 2; unwatch id; x = 3; print(\"end\");", "w 2", "end");
   }
+
+  [Fact]
+  public void ImportRunsModulesInTheSameThread() {
+    TestHost h= new TestHost();
+    h.mods["mod1.bs"]= "print(\"in mod1\"); var fromMod = 42;";
+    h.mods["mod3.bs"]= "print(\"in mod3\");";
+    Thread th= h.Load("print(\"before\"); import \"mod1.bs\"; print(\"after\", fromMod); import \"missing.bs\"; import \"mod3.bs\"; print(\"end\");");
+    h.Run();
+    Assert.Equal(new[] { "before", "in mod1", "after 42", "in mod3", "end" }, h.lines);
+    Assert.Equal(Thread.State.TERM, th.tst);
+    Assert.Equal("main", th.sourceName);
+  }
+
+  [Fact]
+  public void RunStartsAModuleAsAThreadOfItsOwn() {
+    TestHost h= new TestHost();
+    h.mods["mod2.bs"]= "print(\"mod2 runs\");";
+    h.Load("run \"mod2.bs\"; print(\"main\");");
+    h.Run();
+    Assert.Equal(new[] { "main", "mod2.bs" }, h.sch.ths.ConvertAll(t => t.sourceName));
+    Assert.Equal(new[] { "main", "mod2 runs" }, h.lines);
+  }
 }
