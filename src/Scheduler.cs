@@ -62,12 +62,16 @@ namespace BreakStep {
 
     // suspend the threads with the given sourceName
     public int Suspend(string sourceName) {
-      return mkst(sourceName, Thread.State.SUSP);
+      int cnt= mkst(sourceName, Thread.State.SUSP);
+      ReCountStates();
+      return cnt;
     }
 
     // resume the threads with the given sourceName
     public int Resume(string sourceName) {
-      return mkst(sourceName, Thread.State.RUN);
+      int cnt= mkst(sourceName, Thread.State.RUN);
+      ReCountStates();
+      return cnt;
     }
 
     /// <summary>
@@ -80,7 +84,7 @@ namespace BreakStep {
         if(ths[i].sourceName==sn) {
           // Suspend saves the current state in pst so Resume can restore it instead of forcing
           // RUN.
-          if(st==Thread.State.SUSP) { ths[i].pst= ths[i].tst; }
+          if(st==Thread.State.SUSP) { ths[i].pst= ths[i].tst; ths[i].tst= st; }
           else if(st==Thread.State.RUN) { ths[i].tst=ths[i].pst; }
           else if(st==Thread.State.TERM) { 
             // detach watches from all globals before unloading the thread
@@ -171,7 +175,7 @@ namespace BreakStep {
           } else {
             anySleeping= true;
           }
-          if(anyToWake && th.sleeping) {
+          if(anyToWake && th.sleeping && nextWake<=DateTime.Now) {
             // The first sleeping thread seen after a wake replaces a stale nextWake; the check
             // below then lowers it to the earliest wake time.
             nextWake= th.wakeTime;
@@ -211,8 +215,8 @@ namespace BreakStep {
 
     // run one step of the thread scheduler
     public void Step() {
-      // Wake checks run only while something sleeps and the earliest wake time has not yet passed.
-      if(anySleeping && DateTime.Now<=nextWake) {
+      // Wake checks run only while something sleeps and the earliest wake time has passed.
+      if(anySleeping && nextWake<=DateTime.Now) {
         CheckWake();
       }
       if(ths.Count==0) {
@@ -232,6 +236,11 @@ namespace BreakStep {
         break;
       case Thread.State.RUN:
         th.step();
+        // a thread that went to sleep brings the next wake check forward to its wake time
+        if(th.sleeping) {
+          anySleeping= true;
+          if(th.wakeTime<nextWake) { nextWake= th.wakeTime; }
+        }
         try {
           // When a running thread errors and its top scope defines a host print function, the
           // error text is passed to it; any exception from this is swallowed.

@@ -25,8 +25,9 @@ class TestHost : ISystem {
   public Thread Load(string src, string name= "main") { return sch.Load(src, name, this); }
 
   // step, as a host does, until no thread is left loading, running or sleeping
-  public void Run(int max= 100000) {
-    for(int n= 0; n<max && sch.ths.Exists(t => t.tst==Thread.State.LOAD || t.tst==Thread.State.RUN || t.sleeping); n++) {
+  public void Run() {
+    DateTime end= DateTime.Now.AddSeconds(10);
+    while(DateTime.Now<end && sch.ths.Exists(t => t.tst==Thread.State.LOAD || t.tst==Thread.State.RUN || t.sleeping)) {
       sch.Step();
       sch.CheckAllWatches();
     }
