@@ -879,6 +879,7 @@ namespace BreakStep
                     case 'w':
                         if (ph == 0)
                         {
+                            if (ss.Last().t != ct) { pushs(ct); } // the loop's scope, kept over its passes
                             begv();
                             pusht(ct.sub[0]);
                         }
@@ -904,6 +905,7 @@ namespace BreakStep
                         break;
                     case 'd':
                         if (ph == 0) {
+                            if (ss.Last().t != ct) { pushs(ct); } // the loop's scope, kept over its passes
                             begv();
                             pusht(ct.sub[0]);
                         }
@@ -936,6 +938,7 @@ namespace BreakStep
                     case 'f':
                         if (ph == 0)
                         {
+                            pushs(ct); // the loop's scope, kept over its passes
                             begv();
                             pusht(ct.sub[0].sub[0]);
                         }

@@ -97,8 +97,9 @@ public class ScriptTests {
   public void IfElseWhileFor() {
     Prints("var n = 2; if (n == 1) { print(\"one\"); } else if (n == 2) { print(\"two\"); } else { print(\"other\"); }" +
       "if (n == 5) print(\"five\"); else print(\"not five\");" +
-      "for (var i = 0; i < 3; i += 1) { print(\"for\", i); } var w = 0; while (w < 2) { w += 1; } print(w);",
-      "two", "not five", "for 0", "for 1", "for 2", "2");
+      "for (var i = 0; i < 3; i += 1) { var q = i; print(\"for\", q); } for (var i = 0; i < 2; i += 1) { }" +
+      "var w = 0; while (w < 2) { var k = w; w += 1; } var d = 0; do { var e = d; d += 1; } while (d < 2); print(w, k, d);",
+      "two", "not five", "for 0", "for 1", "for 2", "2 1 2");
   }
 
   [Fact]
