@@ -8,7 +8,7 @@ namespace BreakStep {
   interface ISystem {
     // fill the global scope before the first step
     void InitScope(Thread th, Dictionary<string, Var> scope);
-    // value of $name
+    // value of the '$' operator, as in $"name"
     Var Resolve(Thread th, Var v);
     // source text of a module, "" when there is none
     string GetSource(string name);

@@ -1228,14 +1228,8 @@ namespace BreakStep
             }
             // Leaving a sub-module returns to the parent tokenizer. The bottom tokenizer is never
             // popped, so tz stays non-null.
-            if (tzs.Count>1)
-            {
-                tzs.Pop();
-            }
-            if (tzs.Count>0)
-            {
-                sourceName = tz.sourceName;
-            }
+            tzs.Pop();
+            sourceName = tz.sourceName;
         }
         /// <summary>
         /// The stacks are cleared and then the return value is pushed, so ReturnValue reports ret.
