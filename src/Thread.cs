@@ -693,7 +693,8 @@ namespace BreakStep
                         adv = true; // a call moves on once done
                         if (ph == 0)
                         {
-                            if (vs.Count == 0)
+                            // A call follows a value pushed in this frame; otherwise it is a group.
+                            if (vs.Count <= scts.vsc)
                             {
                                 pusht(ct); break; // parenthesis
                             }

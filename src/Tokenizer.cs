@@ -576,9 +576,8 @@ namespace BreakStep {
               posn += 6;
               continue;  // avance 6 the rest of the way
             case '0': res += '\x000'; posn += 2; continue;
-            // An unknown escape leaves posn on the backslash, and the next IndexOf finds that same
-            // backslash again.
-            default: continue;
+            // An unknown escape keeps the backslash and the character as written.
+            default: res += w.Substring(np, 2); posn += 2; continue;
           }
         }
 
@@ -625,7 +624,7 @@ namespace BreakStep {
             t2.i = pi;
             t2.pi++;
           } else
-            if ((ti.ty == '-' && ti.con == ":") || "{iwfdsu".Contains(ti.ty)) {
+            if ((ti.ty == '-' && ti.con == ":") || "{iwfds".Contains(ti.ty) || (ti.ty == 'u' && i == pi)) {
             t2.pi = i + 1;    // new start... copy forward
           }
           t2.ph = 0;

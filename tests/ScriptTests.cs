@@ -38,6 +38,25 @@ public class ScriptTests {
   }
 
   [Fact]
+  public void GroupsInsideCallArguments() {
+    Prints("print((1 + 2) * 3, (2 + 3) * 2); print(1 > 2 || 3 > 2, !(1 == 1));" +
+      "function t() { if ((1 + 1) == 2) { return 1; } return 0; } function g(x) { return x * 2; } print(t(), g((1 + 2)), g(g(2)));",
+      "9 10", "1 0", "1 6 8");
+  }
+
+  [Fact]
+  public void AnonymousFunctionInAssignment() {
+    Prints("var f = function (x) { return x * 2; }; print(f(3)); var m = []; m.fn = function (x) { return x + 1; }; print(m.fn(3));" +
+      "function g() { return 1; } print(g()); function h() { return 2; } print(h());",
+      "6", "4", "1", "2");
+  }
+
+  [Fact]
+  public void TripleQuotedEscapes() {
+    Prints("print(\"\"\"C:\\data\"\"\"); print(\"\"\"a\\tb\"\"\");", "C:\\data", "a\tb");
+  }
+
+  [Fact]
   public void BitAndOrWithPrecedence() {
     Prints("print(6 & 3, 6 | 1, 1 + 2 * 3, 7 - 2 - 1, 2 ^ 3); var a = 6; a &= 3; print(a); a |= 4; print(a);",
       "2 7 7 4 8", "2", "6");
