@@ -152,7 +152,7 @@ namespace BreakStep
             {
                 case 'n': return v.n.ToString();
                 case 's': return v.s;
-                case 'a': return "Array[" + v.a.Capacity + "]";
+                case 'a': return "Array[" + v.a.Count + "]";
                 case '0': return "null";
                 case 'u': return "function " + v.name;
                 default: throw new Exception("Value has unknown type");
@@ -201,27 +201,28 @@ namespace BreakStep
                 while (cp != null && cp.ty == 'r') cp = cp.rf;
                 if (v.th == null) v.th = cp.th;
                 // System-backed targets update locally and also push the value to their source.
-                if (v.sy != null) { assignFromSys(cp); v.sy.assign(v, cp); }
-                else if (!isn(ak) && !isn(fa) && !isn(fa.sy)) v.fa.sy.assignIndexInternal(v.fa, v.ak, cp);
+                if (v.sy != null) { v.assignFromSys(cp); v.sy.assign(v, cp); }
+                else if (!isn(v.ak) && !isn(v.fa) && !isn(v.fa.sy)) v.fa.sy.assignIndexInternal(v.fa, v.ak, cp);
                 else
                 {
                     if (isn(cp))
-                        Reset();
+                        v.Reset();
                     v.ty = cp.ty;
 
                     // List and map are cleared rather than replaced so the cpa call below starts
-                    // empty.
+                    // empty; a list or map shared with the source is kept, as it already holds the
+                    // source's elements.
                     if (cp.a == null) v.a = null;
-                    else if (v.a != null) v.a.Clear();
+                    else if (v.a != null && v.a != cp.a) v.a.Clear();
 
                     if (cp.d == null) v.d = null;
-                    else if (v.d != null) v.d.Clear();
+                    else if (v.d != null && v.d != cp.d) v.d.Clear();
 
                     switch (cp.ty)
                     {
                         case 's': v.s = cp.s; break;
                         case 'n': v.n = cp.n; break;
-                        case 'a': v.cpa(cp); break;
+                        case 'a': if (v.a != cp.a) v.cpa(cp); break;
                         case 'u': v.t = cp.t; break;
                         case '0': break;
                         default: exn("Unknown var type"); break;
@@ -479,16 +480,17 @@ namespace BreakStep
                                 {
                                     Var lstl = lst[lsti];
                                     String lsts = lstl.str;
-                                    for (int li = 0; si < s.Length && li < lsts.Length; si++, li++)
+                                    int li = 0;
+                                    for (; si < s.Length && li < lsts.Length; si++, li++)
                                     {
                                         int cmp;
                                         if ((cmp = string.Compare(s[si].ToString(), lsts[li].ToString())) != 0)
                                             return mul * cmp;
                                     }
 
-                                    // si is only below the string length here if the list string
-                                    // ran out, so the next list entry is taken.
-                                    if (si < s.Length) lsti++;  // grab next list string if we finished the current one
+                                    // The next list entry is taken once the current list string ran
+                                    // out, also when the string ended with it.
+                                    if (li >= lsts.Length) lsti++;  // grab next list string if we finished the current one
                                 }
                             }
                         }
@@ -523,14 +525,15 @@ namespace BreakStep
                                 {
                                     Var lstl = lst[lsti];
                                     String lsts = lstl.str;
-                                    for (int li = 0; si < s.Length && li < lsts.Length; si++, li++)
+                                    int li = 0;
+                                    for (; si < s.Length && li < lsts.Length; si++, li++)
                                     {
                                         int cmp;
                                         if ((cmp = string.Compare(s[si].ToString(), lsts[li].ToString())) != 0)
                                             return mul * cmp;
                                     }
 
-                                    if (si < s.Length) lsti++;  // grab next list string if we finished the current one
+                                    if (li >= lsts.Length) lsti++;  // grab next list string if we finished the current one
                                 }
                             }
                         }
@@ -636,7 +639,7 @@ namespace BreakStep
                     {
                         case 'n':
                             if (a == null) a = new List<Var>();
-                            while (a.Count <= (int)k.n) a.Add(null);
+                            while (a.Count <= (int)k.n) a.Add(new Var(th, '0'));
                             a[(int)k.n] = value;
                             break;
                         case '0': return;
@@ -688,15 +691,12 @@ namespace BreakStep
                         case 'n':
                             if (v.a != null)
                             {
-                                // Growing Capacity and then filling up to Capacity pads the array
-                                // with null-typed temps, so reading index 5 of a 2-element array
-                                // leaves 6 elements and returns the new element 5.
+                                // A read past the end pads the array with null-typed temps, so
+                                // reading index 5 of a 2-element array leaves 6 elements and returns
+                                // the new element 5; a read in range adds nothing.
                                 if (v.a.Count <= k.n)   // array didn't have item - expand to null
                                     v.a.Capacity = (int)k.n + 1;
-                                // This fill runs on every numeric read, so any earlier slack in
-                                // Capacity beyond Count is also filled with temps, not just the
-                                // missing tail.
-                                for (int i = v.a.Count; i < v.a.Capacity; i++)
+                                for (int i = v.a.Count; i <= (int)k.n; i++)
                                     v.a.Add(th.mkv('0', "*temp"));
                                 return v.a[(int)k.n];
                             }
@@ -729,10 +729,9 @@ namespace BreakStep
                 {
                     case 'n':
                         if (a == null) a = new List<Var>();
-                        // Here Count is padded with plain nulls rather than temps, unlike the
-                        // lookup branch above.
+                        // Count is padded with null-typed values, as in the lookup branch above.
                         if (k.n >= a.Count) a.Capacity = (int)k.n + 1;
-                        while (a.Count <= (int)k.n) a.Add(null);
+                        while (a.Count <= (int)k.n) a.Add(new Var(th, '0'));
                         a[(int)k.n] = t;
                         break;
                     case 's':

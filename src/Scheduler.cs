@@ -258,9 +258,9 @@ namespace BreakStep {
         if(autoUnload) {
           if(th.Status==Thread.State.TERM || th.Status==Thread.State.ERR) {
             ths[ith].Unload();
-            // ith is not stepped back here, so the thread that slides into this slot is skipped
-            // until the next round.
-            ths.RemoveAt(ith);
+            // ith is stepped back so the increment below lands on the thread that slid into this
+            // slot.
+            ths.RemoveAt(ith); ith--;
           }
         }
         break;
@@ -280,10 +280,9 @@ namespace BreakStep {
         break;
       }
 
-      // If the thread was removed, th still holds its final state, so the count for that state is
-      // raised even though the thread is gone.
+      // A thread removed above is no longer counted under its final state.
       stCount[tst]--;
-      stCount[th.tst]++;
+      if(ith>=0 && ith<ths.Count && ths[ith]==th) { stCount[th.tst]++; }
       ith++;
     }
   }

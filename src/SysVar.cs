@@ -107,7 +107,7 @@ namespace BreakStep {
     public static void NullAssign(Var v, Var value) { v.assignFromSys(value); }
     public static Var NullReadIndex(Var v, Var index) {
       // Out-of-range or missing entries return a fresh temporary rather than failing.
-      if(index.ty=='n' && v.a!=null && v.a.Count>index.n) {
+      if(index.ty=='n' && v.a!=null && index.n>=0 && v.a.Count>index.n) {
         return v.a[(int)index.n];
       } else if(index.ty=='s' && v.d!=null && v.d.ContainsKey(index.s)) {
         return v.d[index.s];
@@ -115,7 +115,7 @@ namespace BreakStep {
       return v.th.mkv('0', "*temp");
     }
     public static void NullAssignIndex(Var v, Var index, Var value) {
-      if(index.ty=='n' && v.a!=null) {
+      if(index.ty=='n' && v.a!=null && index.n>=0) {
         // Assigning past the end grows the list with temporaries; for example index 3 on a
         // 1-element list adds 3 items, then sets slot 3.
         while(v.a.Count <= index.n) {

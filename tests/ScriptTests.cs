@@ -108,8 +108,9 @@ public class ScriptTests {
   public void ArraysMapsDotAndReferences() {
     Prints("var a = []; a[0] = 5; a[2] = \"x\"; var m = []; m[\"k\"] = 3; m.j = 4; print(a[0], a[2], a[1], m.k + m[\"j\"]);" +
       "var b = a; b[0] = 9; print(a[0]); var x = 1; var rx = @x; rx = 7; print(x);" +
-      "var y = 2; var z = 3; var r @= y; r = 8; r @= z; r = 9; print(y, z);",
-      "5 x null 7", "5", "7", "8 9");
+      "var y = 2; var z = 3; var r @= y; r = 8; r @= z; r = 9; print(y, z);" +
+      "var c = []; c[0] = 1; var e = c; print(e[0], e); c = c; print(c[0]); var q; q[2] = 7; print(q[2], q[1]);",
+      "5 x null 7", "5", "7", "8 9", "1 Array[1]", "1", "7 null");
   }
 
   [Fact]
@@ -125,17 +126,30 @@ public class ScriptTests {
   public void HostFunctionsPropertiesMethodsAndResolve() {
     TestHost h= new TestHost();
     double level= 1;
+    List<double> sets= new List<double>();
     h.init= (th, sc) => {
       sc["twice"]= SysVar.mkfn(th, "twice", null, (cx, a) => a[0].num * 2);
       Var o= SysVar.New(null, th);
-      o.sy.AddProp("level", cx => level, (cx, v) => level= v.num);
+      o.sy.AddProp("level", cx => level, (cx, v) => { level= v.num; sets.Add(level); });
       o.sy.AddMethod("add", (cx, a) => a[0].num - a[1].num);
       sc["obj"]= o;
+      // references made by the host: to a host value, to a host property and to a plain value
+      Var g= SysVar.New(null, th);
+      g.sy.assign= (v, val) => sets.Add(val.num);
+      sc["rg"]= Var.byRef(g);
+      sc["rl"]= Var.byRef(o[(Var)"level"]);
+      Var x= th.mkv('n', "x");
+      sc["x"]= x;
+      sc["rx"]= Var.byRef(x);
+      Var arr= th.mkv('a', "arr");
+      arr[2]= 7.0;
+      sc["arr"]= arr;
     };
-    h.Load("print(twice(4), obj.level, obj.add(5, 2), $\"HOME\"); obj.level = 9;");
+    h.Load("print(twice(4), obj.level, obj.add(5, 2), $\"HOME\"); obj.level = 9;" +
+      "rl = 8; rl = 3; rg = 5; rg = 6; var n; rx = n; rx = 4; print(x); var b = arr; print(b[2], b[1]);");
     h.Run();
-    Assert.Equal(new[] { "8 1 3 env:HOME" }, h.lines);
-    Assert.Equal(9, level);
+    Assert.Equal(new[] { "8 1 3 env:HOME", "4", "7 null" }, h.lines);
+    Assert.Equal(new double[] { 9, 8, 3, 5, 6 }, sets);
   }
 
   [Fact]
