@@ -256,9 +256,9 @@ namespace BreakStep
         }
 
         public Scope pops() {
-            // See if caller consumed value stack...
+            // Drop the innermost scope if it is above the frame's scope height
             var depth = ts.Last().ssc;
-            if (vs.Count > depth)
+            if (ss.Count > depth)
             {
                 ss.RemoveAt(ss.Count - 1);
             }
@@ -575,8 +575,10 @@ namespace BreakStep
                             break;
                         }
                         if (scts.vdecl) {
+                            // Only the innermost scope is searched, so a block may shadow an
+                            // outer name.
                             Scope sc;
-                            sc = fvsc(ct.con);
+                            sc = ss.Last().v.ContainsKey(ct.con) ? ss.Last() : null;
                             if (sc == null) {
                                 r = decl(ct.con);
                             } else {
@@ -1198,9 +1200,9 @@ namespace BreakStep
         public void Unload() {
             while (tzs.Count > 1)
             {
-                sourceName = tz.sourceName;
                 tz.top.Clear();
                 tzs.Pop();
+                sourceName = tz.sourceName;
             }
             tst = State.TERM;
             ts.Clear();

@@ -54,7 +54,7 @@ namespace BreakStep {
       this.PhFns["BITXOR"] = () => this.bop(" +^ ", " - ");
       this.PhFns["BITAND"] = () => this.bop(" & ", " - ");
       this.PhFns["SHIFT"] = () => this.bop(" << >> ", " - ");
-      this.PhFns["AS"] = () => this.bop(" + - | ^ ", " - ");
+      this.PhFns["AS"] = () => this.bop(" + - | ", " - ");
       this.PhFns["MD"] = () => this.bop(" * / & % mod ", " - a ");
       this.PhFns["EXP"] = () => this.bop(" ^ ", " - ");
       this.PhFns["NOT"] = () => this.uop(" ! ~ not ", " - a ", true);
@@ -138,6 +138,7 @@ namespace BreakStep {
       // The stack never starts empty; read works through the frame on top of it.
       this.stk.Push(new StEl(this.top));  // just incase.. put something there
       this.cp = "READ";
+      this.poi = 0;
       this.state = State.LOADING;
     }
     /// <summary>
@@ -219,13 +220,13 @@ namespace BreakStep {
             this.next(this.rEsc01(this.word), 'Q');  // next word, true quote
 
             // move counters to end
-            this.lf = this.word.LastIndexOf('\n');
+            this.lf = this.word.LastIndexOf(this.nl[this.nl.Length - 1]);
             if (this.lf == -1)
               this.ch = 0;
             else {
               // compute the last column and new line
               this.ln += (from x in this.word
-                          where x == Environment.NewLine[0]
+                          where x == this.nl[0]
                           select x).Count();
               this.ch = this.word.Length - this.lf;
             }
@@ -331,7 +332,7 @@ namespace BreakStep {
           }
           this.iu++;
           int nn = (from x in this.s.Substring(i, this.iu - i)
-                    where x == Environment.NewLine[0]   // note that it will not support output from other sources
+                    where x == this.nl[0]   // the source's own newline
                     select x).Count();      // note that . might not be sensible here, but substring is
           if (nn > 0) {
             this.ln += nn;
@@ -534,12 +535,12 @@ namespace BreakStep {
         if (i >= this.s.Length) this.ex("Reached end of file inside quotes");
 
         this.ch = ch0 + i - beg;     // keep char counter in check
-        p = c;
+        p = (p == '\x5c' && c == '\x5c') ? ' ' : c;   // an escaped backslash escapes nothing
         c = this.s[i];
         // Single and double quoted strings cannot span lines.
         if (c == '\n' || c == '\r')
           this.ex("Reached end of line during quotes (Use triple quotes for multi line strings)");
-        // A quote only ends the string when the character before it is not a backslash.
+        // A quote only ends the string when the character before it is not an escaping backslash.
         if (c == cur && p != '\x5c') break;       // unescaped quote... or just "' no.. they said '
         ret += c;
         i++;
@@ -723,7 +724,7 @@ namespace BreakStep {
     private bool touch(Token t) {
       // mark if not - returning if you should make change
       // the touched value is the phase this token was split in; it is split only once, so an
-      // operator listed in two phases (& | ^) is not split again with nothing on its left
+      // operator listed in two phases (& |) is not split again with nothing on its left
       // this method tells you if this token has been mentioned yet.. so you can do 1 time creation
       // here
       if (t.touched == 0) {
@@ -957,7 +958,7 @@ namespace BreakStep {
                 ty = 'X';
                 rt = this.tkUntilSemi(t, i + 1, 'X');
                 rt.sub.RemoveAt(rt.sub.Count - 1);
-                t.sub.RemoveAt(i);               // remove the exit keyword
+                t0.ty = ';';    // the word "exit" stays after the 'X' token as its statement end
                 t.sub.Insert(i, rt);   // and cleaned up so it can count itself as statement
                 this.stk.Push(new StEl(rt));   // send the return to a statement parser to allow more stuff in there
                 break;
@@ -1130,19 +1131,19 @@ namespace BreakStep {
     }
     /// <summary>
     /// Phases run strictly in this order, one step per LoadContinue call; each operator phase runs
-    /// after the ones above it, so later entries bind tighter (ASGN loosest, MD tightest among
+    /// after the ones above it, so later entries bind tighter (ASGN loosest, EXP tightest among
     /// binaries), and DONE must stay last because LoadContinue stops on it.
     /// </summary>
     private static readonly string[] Phases = new string[] {"READ", "FLOW", "COMMAS", "STATEMENTS", "LABELS", "SIGN", "ASGN", "BOOLOR", "BOOLXOR", "BOOLAND",
                                      "EQ", "CMP", "BITOR", "BITXOR", "BITAND", "SHIFT",
-                                     "AS", "MD", "NOT", "AT", "SYS", "INDEX", "DONE" };
+                                     "AS", "MD", "EXP", "NOT", "AT", "SYS", "INDEX", "DONE" };
     /// <summary>
     /// Phases listed here start their walk at the last child of top instead of the first, so bop
     /// scans each list right to left and splits at the rightmost matching operator.
     /// </summary>
     private static readonly string[] irev = new string[] { "ASGN", "BOOLOR", "BOOLXOR", "BOOLAND",   // reverse parse..
                                      "EQ", "CMP", "BITOR", "BITXOR", "BITAND", "SHIFT",
-                                     "AS", "MD" };
+                                     "AS", "MD", "EXP" };
 
     /// <summary>
     /// Splits a list at ',' into one ',' token holding a '(' group per item, so a,b,c becomes three

@@ -18,6 +18,14 @@ public class ScriptTests {
     Assert.Matches(@"^Missing right operand at line \d+ ch \d+$", th.err.Message);
   }
 
+  [Fact]
+  public void TokenizerLoadsASecondSource() {
+    Tokenizer tz= new Tokenizer();
+    tz.Load("var a = 1;");
+    tz.Load("var b = 2;");
+    Assert.Equal(Tokenizer.State.READY, tz.Status);
+  }
+
   static void Prints(string src, params string[] want) {
     Assert.Equal(want, TestHost.Out(src));
   }
@@ -28,8 +36,9 @@ public class ScriptTests {
       "function fact(n) { if (n <= 1) { return 1; } return n * fact(n - 1); } print(fact(5));" +
       "function id(x) { return x; } print(id(3), \"y\");" +
       "function h(a, b) { return b; } print(h(1), \"y\");" +
-      "function k(a) { return a; } print(k(1, 2), \"y\"); print(k(), \"y\");",
-      "6", "120", "3 y", "null y", "1 y", "null y");
+      "function k(a) { return a; } print(k(1, 2), \"y\"); print(k(), \"y\");" +
+      "var x = 1; function sh() { var x = 2; return x; } print(sh(), x);",
+      "6", "120", "3 y", "null y", "1 y", "null y", "2 1");
   }
 
   [Fact]
@@ -53,13 +62,13 @@ public class ScriptTests {
 
   [Fact]
   public void TripleQuotedEscapes() {
-    Prints("print(\"\"\"C:\\data\"\"\"); print(\"\"\"a\\tb\"\"\");", "C:\\data", "a\tb");
+    Prints("print(\"\"\"C:\\data\"\"\"); print(\"\"\"a\\tb\"\"\"); print(\"a\\\\\");", "C:\\data", "a\tb", "a\\\\");
   }
 
   [Fact]
   public void BitAndOrWithPrecedence() {
-    Prints("print(6 & 3, 6 | 1, 1 + 2 * 3, 7 - 2 - 1, 2 ^ 3); var a = 6; a &= 3; print(a); a |= 4; print(a);",
-      "2 7 7 4 8", "2", "6");
+    Prints("print(6 & 3, 6 | 1, 1 + 2 * 3, 7 - 2 - 1, 2 ^ 3, 2 * 3 ^ 2, 1 + 2 ^ 2); var a = 6; a &= 3; print(a); a |= 4; print(a);",
+      "2 7 7 4 8 18 5", "2", "6");
   }
 
   [Fact]
