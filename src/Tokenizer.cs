@@ -714,7 +714,7 @@ namespace BreakStep {
         if (t.sub[i].ty == ';') break;
       }
       if (i >= t.sub.Count || t.sub[i].ty != ';') {
-        this.ex("Missing a ;");
+        this.ex("Missing a ;", t2);
       }
       t.sub.RemoveRange(iStart, i - iStart + 1);
       return t2;
@@ -843,7 +843,7 @@ namespace BreakStep {
                 t2.i--;
                 break;
               case "do":
-                if (t1 == null) this.ex("Malformed 'do' statement");
+                if (t1 == null) this.ex("Malformed 'do' statement", t0);
                 var dtk = this.mknt('d', t0);
                 this.rm(t, i);
                 if (t1.ty == '{') {
@@ -930,7 +930,7 @@ namespace BreakStep {
               case "watch":
                 // expect ()  { or ;
                 if (t1 == null || t1.ty != '(') this.ex("Expected: '('", t0);
-                if (t2x == null) this.ex("Missing statement ; or control block {}");
+                if (t2x == null) this.ex("Missing statement ; or control block {}", t0);
                 {
                   var wa = this.mknt('I', t0);
                   this.rm(t, i);
@@ -1031,7 +1031,7 @@ namespace BreakStep {
               } else
                 this.ex("Missing left operand", t1);
             }
-            if (r.sub.Count == 0) this.ex("Missing right operand");
+            if (r.sub.Count == 0) this.ex("Missing right operand", t1);
 
             t1.ty = '-';   // math it is
             t1.sub.Add(l);   // put it all back

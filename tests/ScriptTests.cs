@@ -9,13 +9,17 @@ public class ScriptTests {
       TestHost.Out("var x = 1 + 2; print(\"x is\", x); var i = 0; while (i < 3) { print(i); i += 1; }"));
   }
 
-  [Fact]
-  public void SyntaxErrorEndsInErrWithPosition() {
+  [Theory]
+  [InlineData("var a = 1;\nvar q = 1 / ;\nvar b = 2;", "Missing right operand at line 2 ch 12")]
+  [InlineData("var a = 1;\nwhile (a < 3) a += 1\n\n", "Missing a ; at line 2 ch 16")]
+  [InlineData("var a = 1;\ndo\n\n", "Malformed 'do' statement at line 2 ch 3")]
+  [InlineData("var a = 1;\nwatch(a)\n\n", "Missing statement ; or control block {} at line 2 ch 6")]
+  public void SyntaxErrorEndsInErrWithPosition(string src, string want) {
     TestHost h= new TestHost();
-    Thread th= h.Load("var q = 1 / ;");
+    Thread th= h.Load(src);
     h.Run();
     Assert.Equal(Thread.State.ERR, th.tst);
-    Assert.Matches(@"^Missing right operand at line \d+ ch \d+$", th.err.Message);
+    Assert.Equal(want, th.err.Message);
   }
 
   [Fact]
