@@ -84,7 +84,7 @@ namespace BreakStep {
     private void ex(string s, Token t) {
       this.ex(s, t.ln, t.ch);
     }
-    private int nextRandomId = 1;
+    private int nextAnonId = 1;
 
     // experiment:  -------- non blocking --------
     public void Load(string ps) {
@@ -210,14 +210,14 @@ namespace BreakStep {
           this.clw();  // save so far, if there is any
           this.curQuoteDelim = '"';
           // Three double quotes start a multi line string; the text up to the closing three quotes
-          // is taken raw, then escapes are resolved by rEsc01.
+          // is taken raw, then escapes are resolved by resolveEscapes.
           if (this.s[(int)(i + 1)] == '"' && this.s[(int)(i + 2)] == '"') {
             this.en = this.s.IndexOf("\"\"\"", i + 3); // end at 3 or -1
             // A multi line string with no closing triple quote is an error.
             if (this.en == -1) this.ex("Unterminated multi line string", this.ln, this.ch);
             this.curQuoteDelim = 't';
             this.word = this.s.Substring((int)(i + 3), (int)(this.en - i - 3));
-            this.next(this.rEsc01(this.word), 'Q');  // next word, true quote
+            this.next(this.resolveEscapes(this.word), 'Q');  // next word, true quote
 
             // move counters to end
             this.lf = this.word.LastIndexOf(this.nl[this.nl.Length - 1]);
@@ -548,7 +548,7 @@ namespace BreakStep {
       endPos = i;
     }
 
-    private string rEsc01(string w) {
+    private string resolveEscapes(string w) {
       string res = "";
       int posn = 0;
       int np = -1;
@@ -764,16 +764,16 @@ namespace BreakStep {
                 if (t1 == null || (t1.ty != '(')) this.ex("'if' expects '('", t0);
                 // check for else..
                 tki = this.mknt('i', t0);
-                var ph = this.mknt('c', t1);
-                tki.sub.Add(ph);
+                var cond = this.mknt('c', t1);
+                tki.sub.Add(cond);
                 this.rm(t, i);
                 // After removing "if", the "(" condition slides to index i and moves into the
                 // condition token.
-                this.mv(t, i, ph);   // remove if and ( and )
+                this.mv(t, i, cond);   // remove if and ( and )
                 if (t2x != null && t2x.ty == '{') {
-                  this.mv(t, i, ph);   // and block if there is it
+                  this.mv(t, i, cond);   // and block if there is it
                 } else
-                  ph.sub.Add(this.tkUntilSemi(t, i));   // else until (and including ;)
+                  cond.sub.Add(this.tkUntilSemi(t, i));   // else until (and including ;)
                 t.sub.Insert(i, tki);
                 // Stepping back one makes the loop visit the new 'i' token, where a following else
                 // can attach.
@@ -787,23 +787,23 @@ namespace BreakStep {
                 if (t1.ty == 'a' && t1.con == "if") {
                   if (t2x == null || t2x.ty != '(') this.ex("'else if' expects a (", t0);
                   if (t3x == null) this.ex("no block after 'else if'", t0);
-                  var ph3 = this.mknt('c', t0);
+                  var elseIfCond = this.mknt('c', t0);
                   this.rm(t, i);
                   this.rm(t, i);
-                  this.mv(t, i, ph3);
+                  this.mv(t, i, elseIfCond);
                   if (t3x.ty == '{')
-                    this.mv(t, i, ph3);
+                    this.mv(t, i, elseIfCond);
                   else
-                    ph3.sub.Add(this.tkUntilSemi(t, i));
-                  el.sub.Add(ph3);
+                    elseIfCond.sub.Add(this.tkUntilSemi(t, i));
+                  el.sub.Add(elseIfCond);
                 } else {
-                  var ph2 = this.mknt('e', t0);
-                  el.sub.Add(ph2);
+                  var elseTk = this.mknt('e', t0);
+                  el.sub.Add(elseTk);
                   this.rm(t, i);
                   if (t1.ty == '{') {
-                    this.mv(t, i, ph2);   // block
+                    this.mv(t, i, elseTk);   // block
                   } else
-                    ph2.sub.Add(this.tkUntilSemi(t, i));
+                    elseTk.sub.Add(this.tkUntilSemi(t, i));
 
                 }
                 t2.i--;   // go back a spot so it starts check at the "if"
@@ -828,12 +828,12 @@ namespace BreakStep {
                 if (t2x == null) this.ex("no statement after 'for'", t0);
                 var tf = this.mknt('f', t0);
                 this.rm(t, i);
-                var ph5 = t.sub[i];
-                if (ph5.sub.Count == 0) this.ex("Malformed 'for' statement", ph5);
-                var last = ph5.sub[ph5.sub.Count - 1];
+                var forHead = t.sub[i];
+                if (forHead.sub.Count == 0) this.ex("Malformed 'for' statement", forHead);
+                var last = forHead.sub[forHead.sub.Count - 1];
                 // A closing ';' is added to the for header so its last clause ends up as a
                 // statement like the others.
-                ph5.sub.Add(this.mknt(';', last));
+                forHead.sub.Add(this.mknt(';', last));
                 this.mv(t, i, tf);
                 if (t2x.ty == '{')
                   this.mv(t, i, tf);
@@ -858,19 +858,19 @@ namespace BreakStep {
                   this.rm(t, i);
                   t0 = t.sub[i];  // expect ("
                   if (t0.ty != '(') this.ex("'while' must be followed by a () condition", t0);
-                  ph = this.mknt('c', t0);
-                  this.mv(t, i, ph);
-                  dtk.sub.Add(ph);
+                  cond = this.mknt('c', t0);
+                  this.mv(t, i, cond);
+                  dtk.sub.Add(cond);
                 } else if (t0.con == "until") {
                   this.rm(t, i);
                   t0 = t.sub[i];  // expect ("
                   if (t0.ty != '(') this.ex("'until' must be followed by a () condition", t0);
-                  ph = this.mknt('c', t0);
+                  cond = this.mknt('c', t0);
                   var bang = this.mknt('-', t0);
                   bang.con = "!";
-                  ph.sub.Add(bang);
-                  this.mv(t, i, ph);   // ! (cond), side by side for the NOT phase
-                  dtk.sub.Add(ph);
+                  cond.sub.Add(bang);
+                  this.mv(t, i, cond);   // ! (cond), side by side for the NOT phase
+                  dtk.sub.Add(cond);
                 } else {
                   this.ex("'do' block must be followed by a 'while' or 'until' condition", t0);
                 }
@@ -886,7 +886,7 @@ namespace BreakStep {
                   string fi;
                   if (t1 == null || t1.ty != 'a') {
                     gd = 2;
-                    fi = "fn" + this.nextRandomId++;   // "run-time generated/anonymous" is the same but error reporting will be off
+                    fi = "fn" + this.nextAnonId++;   // "run-time generated/anonymous" is the same but error reporting will be off
                     t3x = t2x;    // what used to be in front is now the body
                     t2x = t1;     // and.. parameter list
                   } else
