@@ -211,12 +211,12 @@ namespace BreakStep {
           this.curQuoteDelim = '"';
           // Three double quotes start a multi line string; the text up to the closing three quotes
           // is taken raw, then escapes are resolved by resolveEscapes.
-          if (this.s[(int)(i + 1)] == '"' && this.s[(int)(i + 2)] == '"') {
+          if (this.s[i + 1] == '"' && this.s[i + 2] == '"') {
             this.en = this.s.IndexOf("\"\"\"", i + 3); // end at 3 or -1
             // A multi line string with no closing triple quote is an error.
             if (this.en == -1) this.ex("Unterminated multi line string", this.ln, this.ch);
             this.curQuoteDelim = 't';
-            this.word = this.s.Substring((int)(i + 3), (int)(this.en - i - 3));
+            this.word = this.s.Substring(i + 3, this.en - i - 3);
             this.next(this.resolveEscapes(this.word), 'Q');  // next word, true quote
 
             // move counters to end
@@ -276,7 +276,6 @@ namespace BreakStep {
               return;
             }
             this.ex("Number contains invalid characters");
-            this.ex("Number contains invalid characters");
           } else
             this.hex = false;
           // Letters after digits of an identifier keep building the same word, so a1 stays one
@@ -309,7 +308,7 @@ namespace BreakStep {
           this.ty = ' ';
         } else
           /// //////////////////////////////////// comment
-          if (this.c == '/' && this.s[(int)(i + 1)] == '/') {
+          if (this.c == '/' && this.s[i + 1] == '/') {
           this.clw();  // save that word, til comment
           // The cached newline position is refreshed only if it lies behind the comment start,
           // then the comment is skipped to that newline.
@@ -388,7 +387,7 @@ namespace BreakStep {
             this.clw();  // save last digit :D
             // A dot followed by a digit starts a number, as in .5; otherwise it is a separate "."
             // token.
-            if (this.s[(int)(i + 1)] >= '0' && this.s[(int)(i + 1)] <= '9') {
+            if (this.s[i + 1] >= '0' && this.s[i + 1] <= '9') {
               // decimal it´s really a number
               this.word = ".";
               this.ty = 'n';
