@@ -41,7 +41,7 @@ namespace BreakStep {
     public void AssignRef(Ref rp)
     {
         // AssignRef rebinds this reference, while AssignValue copies into the current Var.
-        v= (Var)rp;
+        v= rp;
 
       // Only references made from a scope slot write the new Var back into that scope.
       if(k!=null && k.Length>0 && sc!=null) {

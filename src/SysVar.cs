@@ -95,7 +95,7 @@ namespace BreakStep {
       // Arguments are popped until a 'u'-typed value marks the start of the call, with at most 100
       // taken.
       for(int i=0; i<100; i++) { // arg unroll
-        Var aarg= (Var)vthis.th.popv();
+        Var aarg= vthis.th.popv();
         if(aarg.ty=='u') { break; }
         args.Add(aarg);
       }
@@ -146,7 +146,7 @@ namespace BreakStep {
       // Same argument protocol as CallMethodInternal: pop until the 'u'-typed marker, with at most
       // 100 arguments.
       for(int i=0; i<100; i++) { // arg unroll
-        aarg= (Var)v.th.popv();
+        aarg= v.th.popv();
         if(aarg.ty=='u') { break; }
         args.Add(aarg);
       }

@@ -149,12 +149,10 @@ namespace BreakStep
 
         public void pushv(Ref vp) {
             if ((vp.v != null) && (vp.v.sy != null)) {
-                vp.v.sy.read((Var)vp);
+                vp.v.sy.read(vp);
             }
             vp.v.th = this;
-            vsel vs2 = new vsel();
-            vs2.rv = vp;
-            vs.Push(vs2);
+            vs.Push(vp);
         }
 
         public Ref popv() {
@@ -466,11 +464,11 @@ namespace BreakStep
                                 case "/": r = A_var / B_var; break;
                                 case "%": r = A_var.num % B_var.num; break;
                                 case "mod": r = A_var.num % B_var.num; break;
-                                case "%=": A_var.assign(A_var.num % B_var.num); r = (Ref)A_var; break;
+                                case "%=": A_var.assign(A_var.num % B_var.num); r = A_var; break;
                                 case "==":
-                                    r = (A_var.cmp(B_var) == 0) ? (Ref)(1.0) : (Ref)(0.0); break;
+                                    r = (A_var.cmp(B_var) == 0) ? 1.0 : 0.0; break;
                                 case "!=": case "<>":
-                                    r = (A_var.cmp(B_var) == 0) ? (Ref)(0.0) : (Ref)(1.0); break;
+                                    r = (A_var.cmp(B_var) == 0) ? 0.0 : 1.0; break;
                                 case "&&": case "and":
                                     ex("Interpreter bug, || past end phase", ct);
                                     r = null;
@@ -497,14 +495,14 @@ namespace BreakStep
                                     }
                                     r = A;
                                     break;
-                                case "+=": A_var.assign(A_var + B_var); r = (Ref)A_var; break;
-                                case "-=": A_var.assign(A_var - B_var); r = (Ref)A_var; break;
-                                case "*=": A_var.assign(A_var * B_var); r = (Ref)A_var; break;
-                                case "/=": A_var.assign(A_var / B_var); r = (Ref)A_var; break;
-                                case "<": r = (A_var.cmp(B_var) < 0) ? (Ref)(1.0) : (Ref)(0.0); break;
-                                case "<=": r = (A_var.cmp(B_var) <= 0) ? (Ref)(1.0) : (Ref)(0.0); break;
-                                case ">": r = (A_var.cmp(B_var) > 0) ? (Ref)(1.0) : (Ref)(0.0); break;
-                                case ">=": r = (A_var.cmp(B_var) >= 0) ? (Ref)(1.0) : (Ref)(0.0); break;
+                                case "+=": A_var.assign(A_var + B_var); r = A_var; break;
+                                case "-=": A_var.assign(A_var - B_var); r = A_var; break;
+                                case "*=": A_var.assign(A_var * B_var); r = A_var; break;
+                                case "/=": A_var.assign(A_var / B_var); r = A_var; break;
+                                case "<": r = (A_var.cmp(B_var) < 0) ? 1.0 : 0.0; break;
+                                case "<=": r = (A_var.cmp(B_var) <= 0) ? 1.0 : 0.0; break;
+                                case ">": r = (A_var.cmp(B_var) > 0) ? 1.0 : 0.0; break;
+                                case ">=": r = (A_var.cmp(B_var) >= 0) ? 1.0 : 0.0; break;
                                 case "&":
                                     // Both operands are cut to 32-bit unsigned before the AND. For
                                     // example 6 & 3 gives 2, and 6.9 & 3 also gives 2.
@@ -514,15 +512,15 @@ namespace BreakStep
                                     // reinterpreted as uint, so -1 | 0 yields 4294967295.
                                     r = (double)(((uint)(((int)A_var.num) | ((int)B_var.num))) & 0x000FFFFFFFFFFFFF); break;
                                 case "&=":
-                                    A_var.assign((double)((((uint)A_var.num) & ((uint)B_var.num)) & 0x000FFFFFFFFFFFFF)); r = (Ref)A_var; break;
+                                    A_var.assign((double)((((uint)A_var.num) & ((uint)B_var.num)) & 0x000FFFFFFFFFFFFF)); r = A_var; break;
                                 case "|=":
-                                    A_var.assign((double)(((uint)(((int)A_var.num) | ((int)B_var.num))) & 0x000FFFFFFFFFFFFF)); r = (Ref)A_var; break;
+                                    A_var.assign((double)(((uint)(((int)A_var.num) | ((int)B_var.num))) & 0x000FFFFFFFFFFFFF)); r = A_var; break;
                                 case "^": r = Math.Pow(A_var.num, B_var.num); break;
-                                case "^=": A_var.assign((Var)Math.Pow(A_var.num, B_var.num)); r = (Ref)A_var; break;
+                                case "^=": A_var.assign(Math.Pow(A_var.num, B_var.num)); r = A_var; break;
                                 case "+^":
                                     r = (double)(bt(A_var.num) ^ bt(B_var.num)); break;
                                 case "+^=":
-                                    A_var.assign((Var)(bt(A_var.num) ^ bt(B_var.num))); r = (Ref)A_var; break;
+                                    A_var.assign(bt(A_var.num) ^ bt(B_var.num)); r = A_var; break;
                                 case "<<":
                                     // The shift count is truncated to int. The result is re-masked
                                     // to 52 bits, so for example 1 << 52 gives 0.
@@ -530,27 +528,25 @@ namespace BreakStep
                                 case ">>":
                                     r = (double)(bt(bt(A_var.num) >> ((int)B_var.num))); break;
                                 case "<<=":
-                                    A_var.assign((Var)bt(bt(A_var.num) << ((int)B_var.num))); r = (Ref)A_var; break;
+                                    A_var.assign(bt(bt(A_var.num) << ((int)B_var.num))); r = A_var; break;
                                 case ">>=":
-                                    A_var.assign((Var)bt(bt(A_var.num) >> ((int)B_var.num))); r = (Ref)A_var; break;
+                                    A_var.assign(bt(bt(A_var.num) >> ((int)B_var.num))); r = A_var; break;
                                 case "!": case "not":
-                                    r = B_var.tr ? (Ref)(0.0) : (Ref)(1.0); break;
+                                    r = B_var.tr ? 0.0 : 1.0; break;
                                 case "~":
                                     // This is a 32-bit complement taken as unsigned. For example
                                     // ~0 gives 4294967295, and ~1 gives 4294967294.
                                     r = (double)(0xFFFFFFFF ^ ((uint)(B_var.num))); break;
                                 case "@":
-                                    r = new Ref((Var)B);
+                                    r = new Ref(B);
                                     r.xr = true;
                                     break;
                                 case "$":
-                                    Var v_var;
                                     // Follows chains of 'r'-type Vars down to the final target
                                     // before handing it to the host for resolution.
                                     while (B_var.ty=='r')
                                     {
-                                        v_var = (Var)B_var.rf;
-                                        B_var = v_var;
+                                        B_var = B_var.rf;
                                     }
                                     r = sys.Resolve(this, B_var);
                                     break; // finish resolve, it's done
@@ -587,7 +583,7 @@ namespace BreakStep
                                 // inside a loop run again on every pass without the "already
                                 // declared" error.
                                 if ("fwd".Contains(sc.t.ty)) { // find forward declaration
-                                    r = (Ref)sc.v[ct.con];
+                                    r = sc.v[ct.con];
                                 } else {
                                     ex("Var already declared in this scope: " + ct.con);
                                     r = null;
@@ -639,22 +635,20 @@ namespace BreakStep
                         HardExit(r);
                         return;
                     case 'u': // Is a function-type
-                        r = (Ref)mkv('u', ct.con);
+                        r = mkv('u', ct.con);
                         r.v.t = ct;
                         pushv(r);
                         adv = true;
                         break;
                     case 'Q': case 'q': // is a quoted string type
-                        r = mkv();
-                        r = (Ref)ct.con;
+                        r = ct.con;
                         pushv(r);
                         adv = true;
                         break;
                     case 'n': // is a number type
-                        r = mkv(); //make temp variable
                         // The number is read as Var.num reads text: 0x hex, #RRGGBB colour, or
                         // decimal with the current culture's format rules.
-                        r = (Ref)(((Var)ct.con).num);
+                        r = ((Var)ct.con).num;
                         pushv(r);
                         adv = true;
                         break;
@@ -663,8 +657,8 @@ namespace BreakStep
                             ex("Dot (.) missing operands", ct);
                         }
                         if (nt.ty != 'a' && nt.ty != 'q' && nt.ty != 'Q') { ex("Syntax error following '.'"); }
-                        Var sv = (Var)popv();
-                        r = (Ref)(sv[(Var)nt.con]);
+                        Var sv = popv();
+                        r = sv[nt.con];
                         pushv(r);
                         // The name after the dot is consumed here, so it is not evaluated as a
                         // variable.
@@ -673,21 +667,21 @@ namespace BreakStep
                         break;
                     case '[': // array index, also array constructor                        
                         // Empty brackets build a new empty array instead of indexing.
-                        if (ct.sub.Count == 0) { pushv((Ref)mkv('a')); adv = true; break; } // empty array
+                        if (ct.sub.Count == 0) { pushv(mkv('a')); adv = true; break; } // empty array
                         if (ph==0)
                         {
                             // The indexed value is pushed back above the new marker, so it
                             // survives while the index expression is evaluated.
-                            Var av = (Var)popv();
+                            Var av = popv();
                             begv(); // mark the pair
-                            pushv((Ref)av); pusht(ct); // keep the lhs, and eval index
+                            pushv(av); pusht(ct); // keep the lhs, and eval index
                         }
                         if (ph==1)
                         {
-                            Var v = (Var)popv();
-                            Var av = (Var)popv(); // lhs pulled from stack
+                            Var v = popv();
+                            Var av = popv(); // lhs pulled from stack
                             endv(); // pure indexes
-                            pushv((Ref)av[v]); // done!
+                            pushv(av[v]); // done!
                             adv = true;
                         }
                         break; 
@@ -730,7 +724,7 @@ namespace BreakStep
                                                 vA = mkv();
                                             }
                                             vA.v.name = tp.con;
-                                            isc.v[tp.con] = (Var)vA;
+                                            isc.v[tp.con] = vA;
                                         }
                                     }
                                     else
@@ -746,7 +740,7 @@ namespace BreakStep
                                             }
                                         }
                                         vA.v.name = ct.sub[0].con;
-                                        isc.v[vA.v.name] = (Var)vA;
+                                        isc.v[vA.v.name] = vA;
                                     }
                                 }
 
@@ -827,7 +821,7 @@ namespace BreakStep
                             }
                             else if ((scts.scv.fa != null) && (scts.scv.ak != null) && (scts.scv.fa.sy != null))
                             {
-                                scts.scv.fa.sy.CallMethodInternal(scts.scv.fa, (String)(scts.scv.ak));
+                                scts.scv.fa.sy.CallMethodInternal(scts.scv.fa, scts.scv.ak);
                             }
                             scts.scv = null;
                             break;
@@ -1011,9 +1005,9 @@ namespace BreakStep
                             // The watch holds the same Var, not a copy, so later assignments to
                             // that variable are seen. prev keeps a copy of the value for
                             // comparison.
-                            watch.v = (Var)r; // ref not copy
+                            watch.v = r; // ref not copy
                             watch.prev = mkv();
-                            watch.prev.assign((Var)r);
+                            watch.prev.assign(r);
                             if (r.v.w == null) { r.v.w = new List<int>(); }
                             r.v.w.Add(watch.id); // track watchers on this var
                             // Scopes are merged from innermost to outermost without overwriting,
@@ -1028,9 +1022,9 @@ namespace BreakStep
                             watches.Add(watch.id,watch);
                             if (r.v.sy != null)
                             {
-                                r.v.sy.watch((Var)r);
+                                r.v.sy.watch(r);
                             }
-                            pushv((Ref)(Var)(long)(watch.id));
+                            pushv((Var)(long)(watch.id));
                             adv = true;
                         }
                         break;
@@ -1055,7 +1049,7 @@ namespace BreakStep
                             }
                             // Reference chains are followed down to the number before the id is
                             // read.
-                            while (r.v.ty == 'r') { r = (Ref)r.v.rf; }
+                            while (r.v.ty == 'r') { r = r.v.rf; }
                             if (r.v.ty != 'n') { ex("'unwatch' id must be a number/integer", ct); }
                             int id = (int)r.v.n;
                             if (watches.ContainsKey(id))
@@ -1242,7 +1236,7 @@ namespace BreakStep
             pst = State.TERM;
             ts.Clear();
             vs.Clear();
-            pushv((Ref)ret); // shove return value onto stack            
+            pushv(ret); // shove return value onto stack            
         }
 
         public void TriggerWatch(int wid) {
