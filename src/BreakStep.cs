@@ -116,7 +116,7 @@ namespace BreakStep
         public void apa(Var r)   // note: only call within assignment!
         {
             // Does nothing when either side is null or resolves to null.
-            while (isn(r) || isn(this))
+            if (isn(r) || isn(this))
                 return;
             while (r.ty == 'r')
                 r = r.rf;
@@ -367,8 +367,7 @@ namespace BreakStep
         {
             // A null operand makes the whole result a C# null, not a null-typed Var.
             if (isn(l) || isn(r)) return null;
-            Thread th = l.th != null ? l.th : (r.th != null ? r.th : null);
-            while (isn(l) || isn(r)) return null;
+            Thread th = l.th != null ? l.th : r.th;
             while (l.ty == 'r') l = l.rf;
             while (r.ty == 'r') r = r.rf;
             l.su(); r.su();
@@ -666,7 +665,6 @@ namespace BreakStep
                 t = th.mkv('0', "*temp");
                 t.fa = this;
                 t.ak = k;
-                if ((object)t == null) { t = th.mkv('0', "*temp"); t.fa = this; t.ak = new Var(k); }
                 return t;
             }
             switch (v.ty)
