@@ -56,27 +56,22 @@ namespace BreakStep {
     public int Kill(string sourceName) {
       int cnt= 0;
       cnt+= mkst(sourceName, Thread.State.TERM);
-      ReCountStates();
       return cnt;
     }
 
     // suspend the threads with the given sourceName
     public int Suspend(string sourceName) {
-      int cnt= mkst(sourceName, Thread.State.SUSP);
-      ReCountStates();
-      return cnt;
+      return mkst(sourceName, Thread.State.SUSP);
     }
 
     // resume the threads with the given sourceName
     public int Resume(string sourceName) {
-      int cnt= mkst(sourceName, Thread.State.RUN);
-      ReCountStates();
-      return cnt;
+      return mkst(sourceName, Thread.State.RUN);
     }
 
     /// <summary>
-    /// Applies a state change to every thread with the given source name and returns how many
-    /// matched; several threads may share a name.
+    /// Applies a state change to every thread with the given source name, recounts the states and
+    /// returns how many matched; several threads may share a name.
     /// </summary>
     private int mkst(string sn, Thread.State st) {
       int cnt= 0;
@@ -107,6 +102,7 @@ namespace BreakStep {
           cnt++;
         }
       }
+      ReCountStates();
       return cnt;
     }
 
